@@ -1,0 +1,9 @@
+using System.Windows;
+using System.Windows.Threading;
+
+namespace OTLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
