@@ -76,7 +76,7 @@ public sealed class LauncherConfig
             SetString(root, "remoteVersionUrl", value => RemoteVersionUrl = value);
             SetString(root, "clientZipUrl", value => ClientZipUrl = value);
             SetString(root, "patchNotesUrl", value => PatchNotesUrl = value);
-            SiteUrl = "https://game-server.example/";
+            SetString(root, "siteUrl", value => SiteUrl = value);
             SetString(root, "discordUrl", value => DiscordUrl = value);
             SetString(root, "installFolder", value => InstallFolder = value);
             SetString(root, "openGlExecutable", value => OpenGlExecutable = value);

@@ -90,7 +90,7 @@ public sealed class LauncherUpdater
 
     public string GetExecutablePath(RendererMode renderer)
     {
-        var executable = renderer == RendererMode.OpenGl ? _config.OpenGlExecutable : _config.DirectXExecutable;
+        var executable = renderer == RendererMode.OpenGL ? _config.OpenGlExecutable : _config.DirectXExecutable;
         return Path.Combine(_config.InstallPath, executable);
     }
 

@@ -62,6 +62,15 @@ public partial class MainWindow : Window
         VersionText.Text = File.Exists(_config.LocalVersionPath)
             ? "Versao local: " + File.ReadAllText(_config.LocalVersionPath).Trim()
             : "Versao local: nao instalada";
+
+        var backgroundPath = Path.Combine(AppContext.BaseDirectory, _config.BackgroundImage);
+        if (File.Exists(backgroundPath))
+        {
+            Background = new System.Windows.Media.ImageBrush(new System.Windows.Media.Imaging.BitmapImage(new Uri(backgroundPath)))
+            {
+                Stretch = System.Windows.Media.Stretch.UniformToFill
+            };
+        }
     }
 
     /// <summary>
@@ -79,7 +88,7 @@ public partial class MainWindow : Window
             {
                 SetStatus("Reparando client...", false);
                 await RunInstallAsync();
-                SetReady(true);
+                SetReady(_updater!.IsClientInstalled());
                 return;
             }
 
