@@ -1,0 +1,1 @@
+@echo Stand-in for the FenneLin game client (DirectX), started with: %* & pause
