@@ -467,7 +467,7 @@ public sealed class ServerStatusService
             var root = document.RootElement;
             foreach (var propertyName in new[] { "players", "playersOnline", "online", "count" })
             {
-                if (root.TryGetProperty(propertyName, out var element) && element.TryGetInt32(out var jsonValue))
+                if (root.TryGetProperty(propertyName, out var element) && element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var jsonValue))
                 {
                     return jsonValue;
                 }

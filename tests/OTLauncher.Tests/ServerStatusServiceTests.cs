@@ -31,6 +31,7 @@ public sealed class ServerStatusServiceTests : IDisposable
 
     [Theory]
     [InlineData("""{ "count": 3, "playersOnline": 12 }""", 12)]
+    [InlineData("""{ "online": true, "count": 37 }""", 37)]
     [InlineData("n/a", null)]
     public async Task CheckAsync_ReadsPlayersFromJsonObject(string body, int? players)
     {
